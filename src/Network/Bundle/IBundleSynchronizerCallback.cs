@@ -1,0 +1,11 @@
+using LauncherLoaderWinForms.Network.Bundle;
+
+namespace LauncherLoaderWinForms.Network.Bundle
+{
+	public interface IBundleSynchronizerCallback
+	{
+		void OnDownloadStart(long totalSize);
+		void AddProgress(long bytes);
+		void RollbackProgress(long bytes);
+	}
+}

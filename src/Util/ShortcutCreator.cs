@@ -1,0 +1,65 @@
+using System;
+using System.Runtime.InteropServices;
+
+// @formatter:off
+namespace LauncherLoaderWinForms.Util
+{
+    public static partial class ShortcutCreator
+    {
+        public static void Create(string location, string target)
+        {
+            var link = (IShellLink) new ShellLink();
+            link.SetDescription("MelroliaLauncher");
+            link.SetPath(target);
+            ((System.Runtime.InteropServices.ComTypes.IPersistFile) link).Save(location, false);
+        }
+
+        [ComImport]
+        [Guid("000214F9-0000-0000-C000-000000000046")]
+        [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        internal interface IShellLink
+        {
+            void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszFile, int cchMaxPath,
+                out IntPtr pfd, int fFlags);
+
+            void GetIDList(out IntPtr ppidl);
+
+            void SetIDList(IntPtr pidl);
+
+            void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszName,
+                int cchMaxName);
+
+            void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string pszName);
+
+            void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszDir,
+                int cchMaxPath);
+
+            void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string pszDir);
+
+            void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszArgs,
+                int cchMaxPath);
+
+            void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string pszArgs);
+
+            void GetHotkey(out short pwHotkey);
+
+            void SetHotkey(short wHotkey);
+
+            void GetShowCmd(out int piShowCmd);
+
+            void SetShowCmd(int iShowCmd);
+
+            void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszIconPath,
+                int cchIconPath, out int piIcon);
+
+            void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string pszIconPath, int iIcon);
+
+            void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string pszPathRel, int dwReserved);
+
+            void Resolve(IntPtr hwnd, int fFlags);
+
+            void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
+        }
+    }
+}
+// @formatter:on
