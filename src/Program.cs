@@ -136,7 +136,7 @@ namespace LauncherLoaderWinForms
                 Logger.Info("Self SHA1 is " + currentLoaderSha1);
                 if (!currentLoaderSha1.Equals(version.Hash))
                 {
-                    HideSplashScreenIfVisible();
+                    _splashScreenWindow.Invoke(new MethodInvoker(HideSplashScreenIfVisible));
                     DisplayMessageAndWait("Вышла новая версия лаунчера", "Вышла новая версия лаунчера!\n\nСкачать лаунчер можно на сайте https://launcher.example\n\nПосле закрытия этого окна откроется сайт для загрузки");
                     Process.Start(new ProcessStartInfo("cmd", "/c start https://launcher.example"));
                     return;
