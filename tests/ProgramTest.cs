@@ -136,6 +136,7 @@ namespace LauncherLoaderWinForms.Tests
             string windows = _loader.RunUntilShown(true, "[ERROR] Launch failed", "Не удалось подключиться к серверам");
 
             Assert.Contains("\"Произошла ошибка\"", windows);
+            Assert.Contains("disabling TLS and retrying", _loader.Output);
         }
 
         private static DateTime Time(string log, string message)

@@ -11,9 +11,10 @@ namespace LauncherLoaderWinForms.Tests
     public class WindowAndInstanceTest
     {
         [Fact]
-        public void ProgressBarShowsTheDownloadedShareOfTheTotal()
+        public void ProgressBarShowsTheDownloadedShareOfTheTotalAndItsClosingQuits()
         {
-            using (var window = new ProgressBarWindow(() => { }))
+            bool closed = false;
+            using (var window = new ProgressBarWindow(() => closed = true))
             {
                 ProgressBar bar = window.Controls.OfType<ProgressBar>().Single();
 
@@ -25,6 +26,10 @@ namespace LauncherLoaderWinForms.Tests
                 window.SubtractDownloaded(20);
                 Assert.Equal(1000, bar.Value);
                 Assert.Throws<ArgumentOutOfRangeException>(() => window.AddDownloaded(-1));
+
+                window.Show();
+                window.Close();
+                Assert.True(closed);
             }
         }
 
