@@ -15,7 +15,8 @@ for jre in "$out"/www/launcher/bundle-jre-*; do
 done
 grep -qw updates.example /etc/hosts || echo '127.0.0.1 updates.example mirror1.example mirror2.example' >> /etc/hosts
 if [ ! -f "$out/server.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=updates.example \
+    # Mono finds a trusted certificate by its subject: each one made here gets a subject of its own.
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=updates.example/OU=stand-in $(date +%s%N)" \
         -addext 'subjectAltName=DNS:updates.example,DNS:mirror1.example,DNS:mirror2.example' \
         -keyout "$out/server.key" -out "$out/server.crt" 2>/dev/null
     cert-sync "$out/server.crt" >/dev/null
