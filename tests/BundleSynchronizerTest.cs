@@ -7,7 +7,6 @@ using Xunit;
 
 namespace LauncherLoaderWinForms.Tests
 {
-    [Collection("update server")]
     public class BundleSynchronizerTest : IBundleSynchronizerCallback
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "bundle-test-" + Guid.NewGuid());

@@ -44,7 +44,11 @@ namespace LauncherLoaderWinForms.Tests
         internal int Run(params string[] args)
         {
             Process process = Start(false, args);
-            Assert.True(process.WaitForExit(60000), "the loader did not exit:\n" + Output);
+            if (!process.WaitForExit(60000))
+            {
+                process.Kill();
+                Assert.Fail("the loader did not exit:\n" + Output);
+            }
             process.WaitForExit();
             return process.ExitCode;
         }

@@ -11,7 +11,6 @@ namespace LauncherLoaderWinForms.Tests
     /**
      * The loader's jobs, each through a start of the built exe against the update server stand-in.
      */
-    [Collection("update server")]
     public class ProgramTest
     {
         private readonly LoaderProcess _loader = new LoaderProcess();
