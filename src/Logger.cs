@@ -62,7 +62,7 @@ namespace LauncherLoaderWinForms
             {
                 path = dir + Path.DirectorySeparatorChar + today + "-" + (fileIndex++) + ".log";
             }
-            _writer = new StreamWriter(new FileStream(path, FileMode.Create));
+            _writer = TextWriter.Synchronized(new StreamWriter(new FileStream(path, FileMode.Create)));
         }
 
         /**

@@ -87,7 +87,7 @@ namespace LauncherLoaderWinForms
             ManualResetEvent started = new ManualResetEvent(false);
             new Thread(() =>
             {
-                started.Set();
+                _splashScreenWindow.HandleCreated += delegate { started.Set(); };
                 Application.Run(_splashScreenWindow);
             })
             {
@@ -113,8 +113,7 @@ namespace LauncherLoaderWinForms
                          * System.Net.WebException: The request was aborted: Could not create SSL/TLS secure channel.
                          * System.ComponentModel.Win32Exception: The following error occurred while verifying the certificate's chain: A revocation function was unable to check revocation for the certificate.
                          */
-                        Logger.Error("Win32Exception when accessing API, disabling TLS and retrying", e);
-                        LauncherAPI.DisableTls = true;
+                        Logger.Error("Win32Exception when accessing API, retrying", e);
                         try
                         {
                             version = LauncherAPI.GetLoaderVersion();
@@ -359,7 +358,7 @@ namespace LauncherLoaderWinForms
             int lastSlash = url.LastIndexOf('/');
             string urlRoot = url.Substring(0, lastSlash + 1);
             string urlFile = url.Substring(lastSlash + 1);
-            new FileBatchDownloader(Path.GetDirectoryName(sha1file), urlRoot, new string[1] { urlFile }, new DownloaderCallback()).DownloadFiles();
+            new FileBatchDownloader(Path.GetDirectoryName(sha1file), urlRoot, new BundleFile[1] { new BundleFile(urlFile, remoteFile.Hash, remoteFile.Size) }, new DownloaderCallback()).DownloadFiles();
             if (System.IO.File.Exists(sha1file))
             {
                 System.IO.File.Delete(sha1file);

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using LauncherLoaderWinForms.Network.Bundle;
 using LauncherLoaderWinForms.Network.File;
 using Xunit;
 
@@ -18,16 +20,19 @@ namespace LauncherLoaderWinForms.Tests
         [Fact]
         public void RefusesAFileOutsideItsFolder()
         {
-            var downloader = new FileBatchDownloader(_dir, "https://updates.example/launcher/", new[] { "../outside.txt" }, this);
+            var downloader = new FileBatchDownloader(_dir, "https://updates.example/launcher/", new[] { new BundleFile("../outside.txt", "", 0) }, this);
 
             Assert.Throws<IOException>(() => downloader.DownloadFiles());
             Assert.Empty(_progress);
         }
 
-        [Fact]
-        public void FallsBackToAMirrorAndTakesBackTheProgressOfTheFailedDownload()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FallsBackToAMirrorWhenADownloadBreaksOrDiffersAndTakesBackItsProgress(bool altered)
         {
             byte[] body = Encoding.ASCII.GetBytes(new string('x', 20000));
+            string hash = BitConverter.ToString(SHA1.Create().ComputeHash(body)).Replace("-", "").ToLower();
             var requests = new List<string>();
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
@@ -45,8 +50,11 @@ namespace LauncherLoaderWinForms.Tests
                                 requests.Add(line.Substring(6) + " " + request);
                         bool failing = requests[requests.Count - 1].StartsWith("updates.example");
                         client.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n"));
-                        client.Send(body, failing ? 5000 : body.Length, SocketFlags.None);
-                        if (failing)
+                        if (failing && altered)
+                            client.Send(Encoding.ASCII.GetBytes(new string('y', body.Length)));
+                        else
+                            client.Send(body, failing ? 5000 : body.Length, SocketFlags.None);
+                        if (failing && !altered)
                             client.LingerState = new LingerOption(true, 0);
                     }
                 }
@@ -54,7 +62,7 @@ namespace LauncherLoaderWinForms.Tests
 
             try
             {
-                new FileBatchDownloader(_dir, "http://updates.example:" + port + "/launcher/", new[] { "file.txt" }, this).DownloadFiles();
+                new FileBatchDownloader(_dir, "http://updates.example:" + port + "/launcher/", new[] { new BundleFile("file.txt", hash, body.Length) }, this).DownloadFiles();
             }
             finally
             {

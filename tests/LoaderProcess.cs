@@ -54,8 +54,8 @@ namespace LauncherLoaderWinForms.Tests
         }
 
         /**
-         * Runs the loader, with no network when offline, until its output and the windows on the display hold text,
-         * then ends it; returns the windows' names.
+         * Runs the loader, with no network but a plain http port (logging to http.log in its home) when offline, until
+         * its output and the windows on the display hold text, then ends it; returns the windows' names.
          */
         internal string RunUntilShown(bool offline, string output, string window, params string[] args)
         {
@@ -89,7 +89,7 @@ namespace LauncherLoaderWinForms.Tests
             string script = Path.Combine(Root, "stubs", "run-loader.sh");
             var info = new ProcessStartInfo(offline ? "unshare" : script)
             {
-                Arguments = (offline ? "-n sh -c 'ip link set lo up && exec \"$0\" \"$@\"' " + script + " " : "") + string.Join(" ", args),
+                Arguments = (offline ? "-n sh -c 'ip link set lo up && (timeout 60 python3 -m http.server 80 --bind 127.0.0.1 > \"$HOME/http.log\" 2>&1 &) && sleep 1 && exec \"$0\" \"$@\"' " + script + " " : "") + string.Join(" ", args),
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true

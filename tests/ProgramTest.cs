@@ -135,7 +135,8 @@ namespace LauncherLoaderWinForms.Tests
             string windows = _loader.RunUntilShown(true, "[ERROR] Launch failed", "Не удалось подключиться к серверам");
 
             Assert.Contains("\"Произошла ошибка\"", windows);
-            Assert.Contains("disabling TLS and retrying", _loader.Output);
+            Assert.Contains("Win32Exception when accessing API, retrying", _loader.Output);
+            Assert.DoesNotContain("GET /api", File.ReadAllText(Path.Combine(_loader.Home, "http.log")));
         }
 
         private static DateTime Time(string log, string message)

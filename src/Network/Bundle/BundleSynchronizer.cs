@@ -58,7 +58,7 @@ namespace LauncherLoaderWinForms.Network.Bundle
 			}
 
 			// Step 2: Create or update files
-			var downloadList = new List<string>();
+			var downloadList = new List<BundleFile>();
 			long totalDownloadSize = 0;
 
 			foreach (string file in bundle.Index.Files.Keys)
@@ -71,7 +71,7 @@ namespace LauncherLoaderWinForms.Network.Bundle
 					if (!local.Equals(remote) && !bundle.DoNotUpdate.Matches(file))
 					{
 						Logger.Info(file + " will be overwritten");
-						downloadList.Add(file);
+						downloadList.Add(remote);
 						totalDownloadSize += remote.Size;
 					}
 				}
@@ -80,7 +80,7 @@ namespace LauncherLoaderWinForms.Network.Bundle
 					if (!bundle.DoNotDownload.Matches(file))
 					{
 						Logger.Info(file + " will be downloaded");
-						downloadList.Add(file);
+						downloadList.Add(remote);
 						totalDownloadSize += remote.Size;
 					}
 				}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using LauncherLoaderWinForms.Network.Bundle;
 using LauncherLoaderWinForms.Util;
 
 namespace LauncherLoaderWinForms.Network.File
@@ -19,14 +20,14 @@ namespace LauncherLoaderWinForms.Network.File
 		};
 
 		private readonly string _baseDir, _baseUrl;
-		private readonly IList<string> _files;
+		private readonly IList<BundleFile> _files;
 		private readonly IFileBatchDownloaderCallback _callback;
 		private Exception _lastError;
 
 		[ThreadStatic]
 		private static WebClientWithTimeout _client;
 
-		public FileBatchDownloader(string baseDir, string baseUrl, IList<string> files,
+		public FileBatchDownloader(string baseDir, string baseUrl, IList<BundleFile> files,
 			IFileBatchDownloaderCallback callback)
 		{
 			if (!Directory.Exists(baseDir))
@@ -46,7 +47,7 @@ namespace LauncherLoaderWinForms.Network.File
 
 		public void DownloadFiles()
 		{
-			var files = new List<string>(_files);
+			var files = new List<BundleFile>(_files);
 			var threads = new List<Thread>();
 			for (int i = 0; i < Math.Min(files.Count, MaxThreadCount); i++)
 			{
@@ -65,7 +66,7 @@ namespace LauncherLoaderWinForms.Network.File
 				throw _lastError;
 		}
 
-		private void LoaderLoop(IList<string> files)
+		private void LoaderLoop(IList<BundleFile> files)
 		{
 			using (_client = new WebClientWithTimeout
 			{
@@ -74,20 +75,20 @@ namespace LauncherLoaderWinForms.Network.File
 			{
 				while (files.Count > 0)
 				{
-					string path;
+					BundleFile remote;
 					lock (files)
 					{
 						if (files.Count == 0)
 							break;
 
 						int index = files.Count - 1;
-						path = files[index];
+						remote = files[index];
 						files.RemoveAt(index);
 					}
 
 					try
 					{
-						DownloadFile(path);
+						DownloadFile(remote);
 					}
 					catch (Exception e)
 					{
@@ -98,8 +99,9 @@ namespace LauncherLoaderWinForms.Network.File
 			}
 		}
 
-		private void DownloadFile(string path)
+		private void DownloadFile(BundleFile remote)
 		{
+			string path = remote.Path;
 			Logger.Info("Downloading file " + path);
 
 			string file = _baseDir + Path.DirectorySeparatorChar + path;
@@ -132,7 +134,7 @@ namespace LauncherLoaderWinForms.Network.File
 
 					try
 					{
-						DownloadFile(uri, file);
+						DownloadFile(uri, file, remote);
 						Logger.Info("Downloaded");
 						return;
 					}
@@ -142,12 +144,12 @@ namespace LauncherLoaderWinForms.Network.File
 					}
 					catch (System.TimeoutException e)
 					{
-						last = new IOException("Socket timeout while downloading " + uri + " after " + sw.Elapsed.Seconds +
+						last = new IOException("Socket timeout while downloading " + uri + " after " + (int) sw.Elapsed.TotalSeconds +
 						                       " s", e);
 					}
 					catch (Exception e)
 					{
-						last = new IOException("Exception while downloading " + uri + " after " + sw.Elapsed.Seconds +
+						last = new IOException("Exception while downloading " + uri + " after " + (int) sw.Elapsed.TotalSeconds +
 						                       " s", e);
 					}
 				}
@@ -164,7 +166,7 @@ namespace LauncherLoaderWinForms.Network.File
 			return Path.GetFullPath(file).StartsWith(root, StringComparison.OrdinalIgnoreCase);
 		}
 
-		private void DownloadFile(System.Uri uri, string file)
+		private void DownloadFile(System.Uri uri, string file, BundleFile remote)
 		{
 			long bytesTransfered = 0;
 
@@ -182,6 +184,9 @@ namespace LauncherLoaderWinForms.Network.File
 						bytesTransfered += bytesRead;
 					}
 				}
+
+				if (new FileInfo(file).Length != remote.Size || HashUtil.Sha1(file) != remote.Hash)
+					throw new IOException("File " + file + " from " + uri + " does not match its size or hash");
 			}
 			catch (Exception)
 			{
