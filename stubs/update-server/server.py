@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the launcher's update server and its two mirrors (updates.example, mirror1.example, mirror2.example).
 
-Serves the files of the folder it is given over http on port 80 and https on port 443, and computes the API's answers
+Serves the files of the folder it is given over https on port 443, and computes the API's answers
 from them: launcher/loader.<type> is the loader, the one launcher/*.jar the launcher, and each launcher/bundle-ID
 folder a bundle, whose do_not_*.txt files are its filters and not part of its files.
 Usage: server.py FOLDER CERTIFICATE KEY"""
@@ -11,7 +11,6 @@ import json
 import os
 import ssl
 import sys
-import threading
 import urllib.parse
 
 FILTERS = ('do_not_delete.txt', 'do_not_update.txt', 'do_not_download.txt')
@@ -62,7 +61,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if '..' in name or not os.path.isfile(path):
             return None
         return {'size': os.path.getsize(path), 'hash': sha1(path),
-                'url': '%s://%s/%s' % (self.server.scheme, self.headers['Host'], urllib.parse.quote(name))}
+                'url': 'https://%s/%s' % (self.headers['Host'], urllib.parse.quote(name))}
 
     def send_json(self, value):
         if value is None:
@@ -77,17 +76,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.wfile.write(body)
 
 
-def serve(port, scheme):
-    server = http.server.ThreadingHTTPServer(('127.0.0.1', port), Handler)
-    server.scheme = scheme
-    if scheme == 'https':
-        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-        context.load_cert_chain(sys.argv[2], sys.argv[3])
-        server.socket = context.wrap_socket(server.socket, server_side=True)
-    return threading.Thread(target=server.serve_forever)
-
-
-threads = [serve(80, 'http'), serve(443, 'https')]
-for thread in threads:
-    thread.start()
-print('Serving %s on ports 80 and 443' % root, flush=True)
+server = http.server.ThreadingHTTPServer(('127.0.0.1', 443), Handler)
+context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+context.load_cert_chain(sys.argv[2], sys.argv[3])
+server.socket = context.wrap_socket(server.socket, server_side=True)
+print('Serving %s on port 443' % root, flush=True)
+server.serve_forever()
