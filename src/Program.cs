@@ -335,11 +335,11 @@ namespace LauncherLoaderWinForms
         {
             RemoteFile remoteFile = LauncherAPI.GetLauncherVersion();
             Logger.Info("Remote launcher SHA1 is " + remoteFile.Hash);
-            string sha1file = _appDir + Path.DirectorySeparatorChar + "launcher.jar";
+            string launcherFile = _appDir + Path.DirectorySeparatorChar + "launcher.jar";
             bool needUpdate;
-            if (System.IO.File.Exists(sha1file))
+            if (System.IO.File.Exists(launcherFile))
             {
-                string sha1 = HashUtil.Sha1(sha1file);
+                string sha1 = HashUtil.Sha1(launcherFile);
                 Logger.Info("Local launcher SHA1 is " + sha1);
                 needUpdate = !sha1.Equals(remoteFile.Hash);
             }
@@ -358,12 +358,12 @@ namespace LauncherLoaderWinForms
             int lastSlash = url.LastIndexOf('/');
             string urlRoot = url.Substring(0, lastSlash + 1);
             string urlFile = url.Substring(lastSlash + 1);
-            new FileBatchDownloader(Path.GetDirectoryName(sha1file), urlRoot, new BundleFile[1] { new BundleFile(urlFile, remoteFile.Hash, remoteFile.Size) }, new DownloaderCallback()).DownloadFiles();
-            if (System.IO.File.Exists(sha1file))
+            new FileBatchDownloader(Path.GetDirectoryName(launcherFile), urlRoot, new BundleFile[1] { new BundleFile(urlFile, remoteFile.Hash, remoteFile.Size) }, new DownloaderCallback()).DownloadFiles();
+            if (System.IO.File.Exists(launcherFile))
             {
-                System.IO.File.Delete(sha1file);
+                System.IO.File.Delete(launcherFile);
             }
-            System.IO.File.Move(Path.GetDirectoryName(sha1file) + Path.DirectorySeparatorChar + urlFile, sha1file);
+            System.IO.File.Move(Path.GetDirectoryName(launcherFile) + Path.DirectorySeparatorChar + urlFile, launcherFile);
         }
 
         private static void SynchronizeJRE(string directoryName)

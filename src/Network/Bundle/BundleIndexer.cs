@@ -14,22 +14,22 @@ namespace LauncherLoaderWinForms.Network.Bundle
 
 			var index = new BundleIndex();
 
-			var deque = new Stack<string>();
-			deque.Push(rootDir);
-			while (deque.Count > 0)
+			var pendingDirs = new Stack<string>();
+			pendingDirs.Push(rootDir);
+			while (pendingDirs.Count > 0)
 			{
-				string dir = deque.Pop();
+				string dir = pendingDirs.Pop();
 				if (dir != rootDir)
 					index.Dirs.Add(Relativize(rootDir, dir));
 
-				foreach (string file in Directory.GetFileSystemEntries(dir))
+				foreach (string entry in Directory.GetFileSystemEntries(dir))
 				{
-					if (Directory.Exists(file))
-						deque.Push(file);
+					if (Directory.Exists(entry))
+						pendingDirs.Push(entry);
 					else
 					{
-						string relativePath = Relativize(rootDir, file);
-						index.Files[relativePath] = new BundleFile(relativePath, HashUtil.Sha1(file), new FileInfo(file).Length);
+						string relativePath = Relativize(rootDir, entry);
+						index.Files[relativePath] = new BundleFile(relativePath, HashUtil.Sha1(entry), new FileInfo(entry).Length);
 					}
 				}
 			}

@@ -168,7 +168,7 @@ namespace LauncherLoaderWinForms.Network.File
 
 		private void DownloadFile(System.Uri uri, string file, BundleFile remote)
 		{
-			long bytesTransfered = 0;
+			long bytesTransferred = 0;
 
 			try
 			{
@@ -181,7 +181,7 @@ namespace LauncherLoaderWinForms.Network.File
 					{
 						fileStream.Write(buffer, 0, bytesRead);
 						_callback.AddProgress(bytesRead);
-						bytesTransfered += bytesRead;
+						bytesTransferred += bytesRead;
 					}
 				}
 
@@ -190,7 +190,7 @@ namespace LauncherLoaderWinForms.Network.File
 			}
 			catch (Exception)
 			{
-				_callback.RollbackProgress(bytesTransfered);
+				_callback.RollbackProgress(bytesTransferred);
 				throw;
 			}
 		}
