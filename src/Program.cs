@@ -131,7 +131,7 @@ namespace LauncherLoaderWinForms
                     }
                 }
                 Logger.Info("Remote loader SHA1 is " + version.Hash);
-                String currentLoaderSha1 = HashUtil.Sha1(GetSelfFile());
+                string currentLoaderSha1 = HashUtil.Sha1(GetSelfFile());
                 Logger.Info("Self SHA1 is " + currentLoaderSha1);
                 if (!currentLoaderSha1.Equals(version.Hash))
                 {
@@ -241,7 +241,7 @@ namespace LauncherLoaderWinForms
                     try
                     {
                         SynchronizeJRE(JREDirectoryName);
-                        String path = _appDir + Path.DirectorySeparatorChar + JRECheckSkipIndicatorName;
+                        string path = _appDir + Path.DirectorySeparatorChar + JRECheckSkipIndicatorName;
                         if (!System.IO.File.Exists(path))
                         {
                             System.IO.File.Create(path).Close();
@@ -358,7 +358,7 @@ namespace LauncherLoaderWinForms
             int lastSlash = url.LastIndexOf('/');
             string urlRoot = url.Substring(0, lastSlash + 1);
             string urlFile = url.Substring(lastSlash + 1);
-            new FileBatchDownloader(Path.GetDirectoryName(launcherFile), urlRoot, new BundleFile[1] { new BundleFile(urlFile, remoteFile.Hash, remoteFile.Size) }, new DownloaderCallback()).DownloadFiles();
+            new FileBatchDownloader(Path.GetDirectoryName(launcherFile), urlRoot, new[] { new BundleFile(urlFile, remoteFile.Hash, remoteFile.Size) }, new DownloaderCallback()).DownloadFiles();
             if (System.IO.File.Exists(launcherFile))
             {
                 System.IO.File.Delete(launcherFile);
@@ -406,7 +406,7 @@ namespace LauncherLoaderWinForms
             }));
         }
 
-        private static String GetJREBundleName()
+        private static string GetJREBundleName()
         {
             if (ArchitectureDetector.IsOs64Bit())
             {
@@ -452,7 +452,7 @@ namespace LauncherLoaderWinForms
                 if (waitTimer.ElapsedMilliseconds > 45000)
                 {
                     DeleteJreCheckSkipIndicator();
-                    throw new Exception("Launcher window not shown in " + (45) + " seconds");
+                    throw new Exception("Launcher window not shown in 45 seconds");
                 }
                 if (process.HasExited)
                 {

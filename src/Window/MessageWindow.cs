@@ -15,7 +15,7 @@ namespace LauncherLoaderWinForms.Window
             Controls.Add(new Label()
             {
                 AutoSize = true,
-                Font = new System.Drawing.Font("Segoe UI", 9.5f, FontStyle.Regular, GraphicsUnit.Point, ((byte) (204))),
+                Font = new Font("Segoe UI", 9.5f, FontStyle.Regular, GraphicsUnit.Point, 204),
                 ForeColor = Color.White,
                 Location = new Point(16, 16),
                 Size = new Size(1, 1),

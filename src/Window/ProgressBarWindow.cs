@@ -95,7 +95,7 @@ namespace LauncherLoaderWinForms.Window
         {
             _total += total;
             _downloaded += downloaded;
-            int value = (int) ((_total == 0 ? 0 : (double)_downloaded / (double)_total) * Maximum);
+            int value = (int) ((_total == 0 ? 0 : (double) _downloaded / _total) * Maximum);
             _progressBar.Value = value;
         }
 

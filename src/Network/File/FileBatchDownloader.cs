@@ -128,9 +128,9 @@ namespace LauncherLoaderWinForms.Network.File
 					}
 
 					Logger.Info("Attempt " + attempt + ", mirror " + (mirrorHost ?? "null"));
-					var uri = new System.Uri((mirrorHost == null
+					var uri = new Uri((mirrorHost == null
 						? _baseUrl
-						: _baseUrl.Replace("//updates.example", "//" + mirrorHost)) + System.Uri.EscapeUriString(path));
+						: _baseUrl.Replace("//updates.example", "//" + mirrorHost)) + Uri.EscapeUriString(path));
 
 					try
 					{
@@ -142,7 +142,7 @@ namespace LauncherLoaderWinForms.Network.File
 					{
 						last = new IOException("Failed to create or overwrite file " + file, e);
 					}
-					catch (System.TimeoutException e)
+					catch (TimeoutException e)
 					{
 						last = new IOException("Socket timeout while downloading " + uri + " after " + (int) sw.Elapsed.TotalSeconds +
 						                       " s", e);
@@ -166,7 +166,7 @@ namespace LauncherLoaderWinForms.Network.File
 			return Path.GetFullPath(file).StartsWith(root, StringComparison.OrdinalIgnoreCase);
 		}
 
-		private void DownloadFile(System.Uri uri, string file, BundleFile remote)
+		private void DownloadFile(Uri uri, string file, BundleFile remote)
 		{
 			long bytesTransferred = 0;
 
