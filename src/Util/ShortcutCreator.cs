@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 // @formatter:off
 namespace LauncherLoaderWinForms.Util
 {
-    public static partial class ShortcutCreator
+    public static class ShortcutCreator
     {
         public static void Create(string location, string target)
         {

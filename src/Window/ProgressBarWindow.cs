@@ -15,10 +15,6 @@ namespace LauncherLoaderWinForms.Window
          */
         public delegate void OnClose();
         /**
-         * Delegate type for any function that returns nothing and takes no parameters.
-         */
-        private delegate void D();
-        /**
          * Maximum value in progress steps.
          */
         private const int Maximum = 10000;

@@ -1,5 +1,3 @@
-using LauncherLoaderWinForms.Network.Bundle;
-
 namespace LauncherLoaderWinForms.Network.Bundle
 {
 	public interface IBundleSynchronizerCallback
